@@ -367,12 +367,11 @@ namespace Bratalor.Central.Store.Domain.Checkouts
             if (ShoppingCartService.ShoppingCart.ProcessInfo?.Status == ProcessStatusEnum.Success)
             {
                 Navigate($"/checkouts/{ShoppingCartService.ShoppingCart.Id}/success");
+                return;
             }
 
             // Polls only when both an error and a strong customer authentication record are
-            // present. A cart that reached Success also falls through here: with no error it shows
-            // the failure message right after the navigation request above, because that branch
-            // does not return.
+            // present.
             if (ShoppingCartService.ShoppingCart.ProcessInfo?.Error != null && ShoppingCartService.ShoppingCart.ProcessInfo?.StrongCustomerAuthentication != null)
             {
                 await ValidatePaymentProcessAndNavigateWithRetry();
@@ -398,11 +397,9 @@ namespace Bratalor.Central.Store.Domain.Checkouts
                 if (ShoppingCartService.ShoppingCart.ProcessInfo?.Status == ProcessStatusEnum.Success)
                 {
                     Navigate($"/checkouts/{ShoppingCartService.ShoppingCart.Id}/success");
+                    return;
                 }
-                // Stops after the fifth reload, about four seconds after the first. A Success
-                // status on any pass requests navigation but does not leave the loop, so polling
-                // goes on until the count runs out and the failure message is shown even on
-                // success.
+                // Stops after the fifth reload, about four seconds after the first.
                 if (++count >= 5)
                 {
                     ShowNotificationMessage(new NotificationViewModel()

@@ -3,11 +3,9 @@ using System.Security.Claims;
 using Bratalor.Central.Cloud.Domain.Common.Models;
 using Bratalor.Central.Cloud.Domain.Customer.Models;
 using Bratalor.Central.Cloud.Domain.Customer.Queries;
-using Bratalor.Central.Cloud.Domain.Geolocation.Queries;
 using SyroRix.CloudCore.Domain.Exceptions;
 using Bratalor.Central.Store.Domain.Common.Models;
 using Bratalor.Central.WebClient.Domain.Customer;
-using Bratalor.Central.WebClient.Domain.Geolocation;
 
 namespace Bratalor.Central.Store.Domain.Common
 {

@@ -102,7 +102,7 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 // The billing form starts with US subdivisions. This also resets CountryId to "US"
                 // and clears SubdivisionId.
                 await this.LoadSubdivisionsForCountryAsync("US");
-                await this.VerifyCreditCardIFrameLoaded?.InvokeAsync(this, EventArgs.Empty);
+                await (this.VerifyCreditCardIFrameLoaded?.InvokeAsync(this, EventArgs.Empty) ?? Task.CompletedTask);
             }
             catch (NavigationException ex)
             {
@@ -468,10 +468,11 @@ namespace Bratalor.Central.Store.Domain.Registrations
             this.Registration = await this.registrationWebClient.HandleAsync(
                 new RegistrationGetByIdQuery { Id = this.RegistrationId });
             var pi = this.Registration.ProcessInfo;
-            // Navigate does not return early here, so the following branch still runs after a
-            // Processed status.
             if (pi != null && pi.Status == ProcessStatusEnum.Processed)
+            {
                 this.Navigate($"/registrations/{this.Registration.Id}/success");
+                return;
+            }
             if (this.Registration.ProcessInfo?.Error != null && this.Registration.ProcessInfo?.StrongCustomerAuthentication != null)
             {
                 await ValidatePaymentProcessAndNavigateWithRetry();
@@ -489,8 +490,7 @@ namespace Bratalor.Central.Store.Domain.Registrations
 
         /// <summary>
         /// Polls the registration once a second, at most five times, so the status after a card
-        /// check has time to settle. The loop only ends through break once the fifth poll is
-        /// reached; a Processed status calls Navigate but does not leave the loop by itself.
+        /// check has time to settle. A Processed status navigates to success and ends the polling.
         /// </summary>
         private async Task ValidatePaymentProcessAndNavigateWithRetry()
         {
@@ -501,7 +501,10 @@ namespace Bratalor.Central.Store.Domain.Registrations
                     new RegistrationGetByIdQuery { Id = this.RegistrationId });
                 var pi = this.Registration.ProcessInfo;
                 if (pi != null && pi.Status == ProcessStatusEnum.Processed)
+                {
                     this.Navigate($"/registrations/{this.Registration.Id}/success");
+                    return;
+                }
 
                 // The counter is bumped before the check, so polls run with counts 1 to 5 and four
                 // one-second delays fall between them, about four seconds in all before the

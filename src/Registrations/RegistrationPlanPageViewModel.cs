@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Bratalor.Central.Cloud.Domain.Common.Queries.Requests;
+using Bratalor.Central.Cloud.Domain.Common.Models;
 using Bratalor.Central.Cloud.Domain.Currency.Models;
 using Bratalor.Central.Cloud.Domain.Currency.Queries;
 using Bratalor.Central.Cloud.Domain.PhysicalProduct.Models;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Bratalor.Address.Domain.Code.Services.Common.Models;
 using Bratalor.Address.Domain.Country.Models;
 using Bratalor.Address.Domain.Subdivision.Models;
 using Bratalor.Central.Cloud.Domain.Common.Models;

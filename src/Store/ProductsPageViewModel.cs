@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Bratalor.Central.Cloud.Domain.Customer.Models;
 using Bratalor.Central.Cloud.Domain.Customer.Queries;
-using Bratalor.Central.Cloud.Domain.Geolocation.Queries;
 using Bratalor.Central.Cloud.Domain.PhysicalProduct.Models;
 using Bratalor.Central.Cloud.Domain.PhysicalProduct.Queries;
 using Bratalor.Central.Cloud.Domain.PhysicalProductCategories.Models;
