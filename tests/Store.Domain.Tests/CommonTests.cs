@@ -170,7 +170,7 @@ public class AccountUserComponentViewModelTests
     [Fact]
     public void Load_takes_the_name_or_else_the_email_and_raises_data_changed()
     {
-        var viewModel = new AccountUserComponentViewModel(null!);
+        var viewModel = new AccountUserComponentViewModel(new StoreHarness().ShoppingCartService);
         var changes = 0;
         viewModel.DataChangedEventHandler += (_, _) => changes++;
 
