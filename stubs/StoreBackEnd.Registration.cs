@@ -151,10 +151,11 @@ public partial class StoreBackEnd :
         var registration = NewRegistration(request.Currency, request.Plan.SoftwareProductId, request.Plan.PaymentFrequency,
             request.Plan.LibraryName, request.Plan.AddonIds, request.Items, request.PromotionId);
         registration.Id = NewTag();
+        var user = FindUser(request.UserId);
         registration.UserId = request.UserId;
-        registration.UserEmail = FindUser(request.UserId)?.Email;
+        registration.UserEmail = user?.Email;
 
-        if (FindUser(request.UserId)?.SoftwareProductIds.Contains(registration.Plan.SoftwareProduct.Id) == true)
+        if (user?.SoftwareProductIds.Contains(registration.Plan.SoftwareProduct.Id) == true)
         {
             throw Rejected("BlockedAlreadyOwnsProduct", "The user already owns this software product.");
         }
