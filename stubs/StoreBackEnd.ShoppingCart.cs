@@ -36,6 +36,10 @@ public partial class StoreBackEnd : IShoppingCartWebClient
             case ShoppingCartChangeCurrencyRequest request:
                 cart.Currency = RequireCurrency(request.Currency);
                 PriceItems(cart, cart.Items.Select(i => new ShoppingCartItemCreateRequest { Id = i.Id, Quantity = i.Quantity }).ToList());
+                if (cart.Shipping?.Method != null)
+                {
+                    cart.Shipping.Method = RequireShippingMethod(cart.Shipping.Method.Id, cart.Currency, m => m.ForShoppingCart);
+                }
                 break;
             case ShoppingCartChangeUserIdRequest request:
                 ChangeUser(cart, request.UserId);

@@ -852,13 +852,15 @@ public class RegistrationPlanPageViewModel : BaseViewModel
 
     /// <summary>
     /// Items are sent before the plan, and each call replaces Registration, so the plan change uses
-    /// the ETag returned by the items change.
+    /// the ETag returned by the items change and the payment frequency the page showed before it.
     /// </summary>
     public async Task ChangeItemsAndPlanAsync()
     {
+        var paymentFrequency = this.Registration.Plan.PaymentFrequency;
         if (this.Registration.Items != null && this.Registration.Items.Any())
         {
             await this.ChangeItemsAsync();
+            this.Registration.Plan.PaymentFrequency = paymentFrequency;
         }
 
         await this.ChangePlanAsync();

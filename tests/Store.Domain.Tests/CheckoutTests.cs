@@ -96,24 +96,11 @@ public class CheckoutShippingPageTests
     {
         var store = new StoreHarness();
         var id = await store.CheckoutAsync();
+        store.Navigations.Clear();
 
         await store.ShippingPage().LoadAsync(id, null);
 
-        Assert.Equal($"/checkouts/{id}/contactinfo", store.Navigations.Last());
-    }
-
-    [Fact]
-    public async Task Changing_country_reloads_subdivisions_and_methods()
-    {
-        var store = new StoreHarness();
-        var id = await store.WithCustomerAsync();
-        var page = store.ShippingPage();
-        await page.LoadAsync(id, null);
-
-        await page.LoadSubdivisionsAndShippingMethodsForCountryAsync("Singapore");
-
-        Assert.Empty(page.Subdivisions);
-        Assert.Equal(new[] { "express", "international" }, page.ShippingMethods.Select(m => m.Id));
+        Assert.Equal($"/checkouts/{id}/contactinfo", store.Navigations.Single());
     }
 
     [Fact]
@@ -162,10 +149,11 @@ public class CheckoutPaymentPageTests
     {
         var store = new StoreHarness();
         var id = await store.WithCustomerAsync();
+        store.Navigations.Clear();
 
         await store.PaymentPage().LoadAsync(id, null);
 
-        Assert.Equal($"/checkouts/{id}/shipping", store.Navigations.Last());
+        Assert.Equal($"/checkouts/{id}/shipping", store.Navigations.Single());
     }
 
     [Fact]

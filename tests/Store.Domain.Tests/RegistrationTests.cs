@@ -158,12 +158,15 @@ public class RegistrationPlanPageTests
 
         page.UpdateItemQuantity("sensor-pad", 2);
         page.SelectedProductLibrary = "Balance Standard";
+        page.ChangeSelectedPlan(SubscriptionPaymentFrequencyEnum.Yearly);
+        store.Navigations.Clear();
         await page.SaveRegistrationAsync();
 
-        Assert.Equal($"/registrations/{id}/information", store.Navigations.Last());
+        Assert.Equal($"/registrations/{id}/information", store.Navigations.Single());
         var saved = await SavedAsync(store, id);
         Assert.Equal(new[] { "hand-cradle", "sensor-pad" }, saved.Items.Select(i => i.Id));
         Assert.Equal("Balance Standard", saved.Plan.LibraryName);
+        Assert.Equal(SubscriptionPaymentFrequencyEnum.Yearly, saved.Plan.PaymentFrequency);
     }
 }
 
@@ -311,10 +314,11 @@ public class RegistrationTermsAndConditionsTests
     {
         var store = new StoreHarness();
         var id = await store.RegisteredPlanAsync();
+        store.Navigations.Clear();
 
         await store.TermsPage().LoadAsync(id, null);
 
-        Assert.Equal($"/registrations/{id}/information", store.Navigations.Last());
+        Assert.Equal($"/registrations/{id}/information", store.Navigations.Single());
     }
 
     [Fact]
@@ -328,11 +332,12 @@ public class RegistrationTermsAndConditionsTests
         await account.SaveAsync();
         var page = store.TermsPage();
         await page.LoadAsync(id, null);
+        store.Navigations.Clear();
 
         await page.AgreeToTermsAsync();
 
         Assert.Equal("There is already an Compass 2 account associated with this email address.", store.Summaries.Single());
-        Assert.Equal($"/registrations/{id}/agreement", store.Navigations.Last());
+        Assert.Empty(store.Navigations);
     }
 }
 
