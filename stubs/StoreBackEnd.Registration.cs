@@ -252,7 +252,7 @@ public partial class StoreBackEnd :
 
         if (registration.Shipping?.Method != null)
         {
-            registration.Shipping.Method.Price = PriceIn(ShippingMethods.Single(m => m.Id == registration.Shipping.Method.Id).Prices, registration.Currency, registration.Shipping.Method.Name);
+            RepriceShippingMethod(registration.Shipping.Method, registration.Currency);
         }
 
         registration.ShippingRequired = registration.Items?.Any() == true || plan.IncludeHandCradle;

@@ -38,7 +38,7 @@ public partial class StoreBackEnd : IShoppingCartWebClient
                 PriceItems(cart, cart.Items.Select(i => new ShoppingCartItemCreateRequest { Id = i.Id, Quantity = i.Quantity }).ToList());
                 if (cart.Shipping?.Method != null)
                 {
-                    cart.Shipping.Method = RequireShippingMethod(cart.Shipping.Method.Id, cart.Currency, m => m.ForShoppingCart);
+                    RepriceShippingMethod(cart.Shipping.Method, cart.Currency);
                 }
                 break;
             case ShoppingCartChangeUserIdRequest request:

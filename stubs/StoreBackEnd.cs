@@ -119,6 +119,12 @@ public partial class StoreBackEnd :
         ShippingMethods.SingleOrDefault(m => m.Id == id && usable(m))?.ToSummary(currency)
         ?? throw new ArgumentException($"Unknown shipping method {id}.", nameof(id));
 
+    /// <summary>
+    /// Prices a stored shipping method again, in a new currency.
+    /// </summary>
+    private void RepriceShippingMethod(ShippingMethodSummaryModel method, string currency) =>
+        method.Price = PriceIn(ShippingMethods.Single(m => m.Id == method.Id).Prices, currency, method.Name);
+
     private UserAccount FindUser(string userId) => Users.SingleOrDefault(u => u.Id == userId);
 
     private EmailAvailableModel EmailAvailable(string email) =>
