@@ -122,10 +122,15 @@ namespace Bratalor.Central.Store.Domain.Checkouts
             }
 
             IsCheckingEmailAvailablity = true;
-            var result = await shoppingCartWebClient.HandleAsync(new ShoppingCartGetEmailAvailableQuery() { Email = Email });
-            IsEmailAvailable = result.Available;
-            // An exception from the query leaves IsCheckingEmailAvailablity stuck at true.
-            IsCheckingEmailAvailablity = false;
+            try
+            {
+                var result = await shoppingCartWebClient.HandleAsync(new ShoppingCartGetEmailAvailableQuery() { Email = Email });
+                IsEmailAvailable = result.Available;
+            }
+            finally
+            {
+                IsCheckingEmailAvailablity = false;
+            }
         }
 
         public async Task SaveAsync()

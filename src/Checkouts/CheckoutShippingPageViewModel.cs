@@ -195,9 +195,10 @@ public class CheckoutShippingPageViewModel : BaseViewModel, IDisposable
     public async Task LoadSubdivisionsAndShippingMethodsForCountryAsync(string countryName)
     {
         this.Country = countryName;
-        // A region from the previous country would be invalid for the new one, so the selection is
-        // cleared.
+        // A region or shipping method from the previous country would be invalid for the new one,
+        // so both selections are cleared.
         this.Subdivision = "";
+        this.ShippingMethod = null;
 
         if (string.IsNullOrEmpty(countryName))
         {

@@ -237,13 +237,13 @@ public class ShoppingCartService : IShoppingCartService
 
     /// <summary>
     /// Totals are only local: Total = Price × Quantity, e.g. 3 × 4.50 gives 13.50, and Subtotal
-    /// sums them; an empty cart leaves the old Subtotal unchanged.
+    /// sums them, so an empty cart has a Subtotal of 0.
     /// </summary>
     private void UpdateItemTotalsWithOutBusyCheck()
     {
         // Busy check less because we use this method in CartService methods.
 
-        if(ShoppingCart.Items is null || !ShoppingCart.Items.Any())
+        if(ShoppingCart.Items is null)
         {
             return;
         }
@@ -380,8 +380,7 @@ public class ShoppingCartService : IShoppingCartService
             };
             var cmd = new ShoppingCartCommand<ShoppingCartChangeCustomerRequest>(new ShoppingCartIdentifier(ShoppingCart.Id, ShoppingCart.ETag), request);
             var shoppingCart = await shoppingCartWebClient.HandleAsync(cmd);
-            // The result is used without normalizing, so Items may be null afterwards.
-            ShoppingCart = shoppingCart;
+            ShoppingCart = NormalizeShoppingCartForDataBinding(shoppingCart);
         }
         finally
         {
@@ -412,7 +411,7 @@ public class ShoppingCartService : IShoppingCartService
             };
             var cmd = new ShoppingCartCommand<ShoppingCartChangeShippingRequest>(new ShoppingCartIdentifier(ShoppingCart.Id, ShoppingCart.ETag), request);
             var shoppingCart = await shoppingCartWebClient.HandleAsync(cmd);
-            ShoppingCart = shoppingCart;
+            ShoppingCart = NormalizeShoppingCartForDataBinding(shoppingCart);
         }
         finally
         {

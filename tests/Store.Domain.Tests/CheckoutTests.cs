@@ -1,4 +1,6 @@
 using Bratalor.Central.Cloud.Domain.Common.Models;
+using Bratalor.Central.Cloud.Domain.ShoppingCart.Commands;
+using Bratalor.Central.Cloud.Domain.ShoppingCart.Commands.Requests;
 using Bratalor.Central.Cloud.Domain.ShoppingCart.Queries;
 using Bratalor.Central.Store.Domain.Checkouts;
 using Stubs;
@@ -270,13 +272,24 @@ public class CheckoutPaymentPageTests
         await page.ValidatePaymentProcessAndNavigate();
         Assert.StartsWith("Payment Failed.", store.Summaries.Single());
 
-        store.BackEnd.PaymentGateway.Answer = PaymentGatewayAnswer.Approved;
+        store.BackEnd.PaymentGateway.Answer = PaymentGatewayAnswer.StrongCustomerAuthentication;
         page.ChargifyToken = "token";
         await page.ProcessPaymentAsync();
         store.Navigations.Clear();
+        store.Notifications.Clear();
+        // The page polls while the customer's authentication completes the payment.
+        var returning = page.ValidatePaymentProcessAndNavigate();
+        store.BackEnd.PaymentGateway.Answer = PaymentGatewayAnswer.Approved;
+        var pending = await store.BackEnd.HandleAsync(new ShoppingCartGetByIdQuery { Id = id });
+        await store.BackEnd.HandleAsync(new ShoppingCartCommand<ShoppingCartProcessRequest>(new(id, pending.ETag), new() { PaymentToken = "token" }));
+        await returning;
+        Assert.Equal($"/checkouts/{id}/success", store.Navigations.Single());
+        Assert.Empty(store.Notifications);
+
+        store.Navigations.Clear();
         await page.ValidatePaymentProcessAndNavigate();
         Assert.Equal($"/checkouts/{id}/success", store.Navigations.Single());
-        Assert.Single(store.Notifications);
+        Assert.Empty(store.Notifications);
     }
 }
 

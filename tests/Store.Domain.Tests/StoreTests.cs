@@ -95,6 +95,8 @@ public class ShoppingCartServiceTests
         service.RemoveItem("sensor-pad");
         Assert.Equal(12m, service.ShoppingCart.Subtotal);
         Assert.Throws<ObjectNotFoundException>(() => service.RemoveItem("sensor-pad"));
+        service.RemoveItem("carry-case");
+        Assert.Equal(0m, service.ShoppingCart.Subtotal);
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => AddAsync(store, "carry-case", 0));
         Assert.False(service.IsBusy);
     }
