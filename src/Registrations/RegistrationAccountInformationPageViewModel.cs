@@ -275,18 +275,21 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 return;
             }
 
-            // If the query throws, the checking flag stays true, because nothing resets it on
-            // failure.
             this.IsCheckingEmailAvailablity = true;
 
-            var query = new RegistrationGetEmailAvailableQuery()
+            try
             {
-                Email = this.Email
-            };
-            var output = await this.registrationWebClient.HandleAsync(query);
-            this.IsEmailAvailable = output.Available;
-
-            this.IsCheckingEmailAvailablity = false;
+                var query = new RegistrationGetEmailAvailableQuery()
+                {
+                    Email = this.Email
+                };
+                var output = await this.registrationWebClient.HandleAsync(query);
+                this.IsEmailAvailable = output.Available;
+            }
+            finally
+            {
+                this.IsCheckingEmailAvailablity = false;
+            }
         }
 
         public async Task ChangeRegistrationUserIdAsync(string userId)

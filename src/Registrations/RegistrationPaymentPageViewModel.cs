@@ -146,6 +146,12 @@ namespace Bratalor.Central.Store.Domain.Registrations
             {
                 return;
             }
+
+            // A registration that was not found has no id to change; the state checks send it back.
+            if (Registration.Id is null)
+            {
+                return;
+            }
             if (!string.IsNullOrEmpty(Registration.UserId) && Registration.UserId.Equals(userId))
             {
                 return;
@@ -241,9 +247,8 @@ namespace Bratalor.Central.Store.Domain.Registrations
         }
         private string GetCountryId(string countryName)
         {
-            // Matches on the exact country name; if no country matches, FirstOrDefault gives null
-            // and reading Id throws.
-            return Countries.FirstOrDefault(c => c.Name == countryName).Id;
+            // Matches on the exact country name; gives null when no country matches.
+            return Countries.FirstOrDefault(c => c.Name == countryName)?.Id;
         }
         private string GetSubdivisionId(string subdivisionName)
         {

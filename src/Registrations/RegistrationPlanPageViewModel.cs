@@ -548,7 +548,7 @@ public class RegistrationPlanPageViewModel : BaseViewModel
     }
 
     public string GetAddOnNames() =>
-        this.SoftwareProduct.Addons.Where(addon => this.SelectedAddOnIds.Contains(addon.Id))
+        this.SoftwareProduct.Addons?.Where(addon => this.SelectedAddOnIds.Contains(addon.Id))
             .Select(addon => addon.Name)
             .ConvertToCommaSeperatedValues();
 
@@ -590,11 +590,11 @@ public class RegistrationPlanPageViewModel : BaseViewModel
                             Plan = new RegistrationCreatePreviewPlanRequest
                             {
                                 SoftwareProductId = this.SoftwareProductId,
-                                PaymentFrequency = null,
+                                PaymentFrequency = this.Registration.Plan.PaymentFrequency,
                                 AddonIds = this.SelectedAddOnIds
                             },
                             IsDemo = false,
-                            Items = null,
+                            Items = this.Registration.Items?.Select(i => new RegistrationItemCreateRequest { Id = i.Id, Quantity = i.Quantity }),
                             PromotionId = this.PromotionId
                         }));
             }
@@ -691,9 +691,9 @@ public class RegistrationPlanPageViewModel : BaseViewModel
     }
 
     /// <summary>
-    /// A quantity of 0 removes an existing item; a new item is added from the loaded physical
-    /// products. Negative quantities are rejected. Items is replaced with a new list, never changed
-    /// in place.
+    /// A quantity of 0 removes an existing item and is ignored for a new one; a new item is added
+    /// from the loaded physical products. Negative quantities are rejected. Items is replaced with
+    /// a new list, never changed in place.
     /// </summary>
     public void UpdateItemQuantity(string physicalProductId, int value)
     {
@@ -721,7 +721,7 @@ public class RegistrationPlanPageViewModel : BaseViewModel
                 existingItem.Quantity = quantity;
             }
         }
-        else
+        else if (quantity > 0)
         {
             var physicalProduct = this.PhysicalProducts.SingleOrDefault(pp => pp.PhysicalProduct.Id == physicalProductId);
             var item = new RegistrationItemModel
@@ -853,22 +853,30 @@ public class RegistrationPlanPageViewModel : BaseViewModel
     /// <summary>
     /// Items are sent before the plan, and each call replaces Registration, so the plan change uses
     /// the ETag returned by the items change and the payment frequency the page showed before it.
+    /// A concurrency conflict in either change shows its message and keeps the page open.
     /// </summary>
     public async Task ChangeItemsAndPlanAsync()
     {
         var paymentFrequency = this.Registration.Plan.PaymentFrequency;
-        if (this.Registration.Items != null && this.Registration.Items.Any())
+        if (this.Registration.Items != null)
         {
-            await this.ChangeItemsAsync();
+            if (!await this.ChangeItemsAsync())
+            {
+                return;
+            }
+
             this.Registration.Plan.PaymentFrequency = paymentFrequency;
         }
 
-        await this.ChangePlanAsync();
+        if (!await this.ChangePlanAsync())
+        {
+            return;
+        }
 
         this.Navigate($"/registrations/{this.Registration.Id}/information");
     }
 
-    public async Task ChangePlanAsync()
+    public async Task<bool> ChangePlanAsync()
     {
         this.IsSaving = true;
 
@@ -883,10 +891,12 @@ public class RegistrationPlanPageViewModel : BaseViewModel
                         LibraryName = this.SelectedProductLibrary,
                         AddonIds = this.Registration.Plan.AddonIds
                     }));
+            return true;
         }
         catch (OptimisticConcurrencyException ex)
         {
             this.ShowOptimisticConcurrencyMessage(ex);
+            return false;
         }
         finally
         {
@@ -894,7 +904,7 @@ public class RegistrationPlanPageViewModel : BaseViewModel
         }
     }
 
-    public async Task ChangeItemsAsync()
+    public async Task<bool> ChangeItemsAsync()
     {
         this.IsSaving = true;
 
@@ -908,10 +918,12 @@ public class RegistrationPlanPageViewModel : BaseViewModel
                     {
                         Items = itemsRequests
                     }));
+            return true;
         }
         catch (OptimisticConcurrencyException ex)
         {
             this.ShowOptimisticConcurrencyMessage(ex);
+            return false;
         }
         finally
         {

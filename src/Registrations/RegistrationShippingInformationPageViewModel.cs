@@ -242,6 +242,12 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 return;
             }
 
+            // A registration that was not found has no id to change; the state checks send it back.
+            if (Registration.Id is null)
+            {
+                return;
+            }
+
             // Comparison is case sensitive, so ids that differ only by case still trigger an
             // update.
             if (!string.IsNullOrEmpty(Registration.UserId) && Registration.UserId.Equals(userId))

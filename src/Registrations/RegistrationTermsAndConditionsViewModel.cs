@@ -165,6 +165,12 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 return;
             }
 
+            // A registration that was not found has no id to change; the state checks send it back.
+            if (this.Registration.Id is null)
+            {
+                return;
+            }
+
             // Same user already owns the registration, so no command is sent and the ETag stays as
             // it is.
             if (!string.IsNullOrEmpty(this.Registration.UserId) && this.Registration.UserId.Equals(userId))

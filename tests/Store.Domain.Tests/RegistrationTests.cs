@@ -95,6 +95,12 @@ public class RegistrationPlanPageTests
 
         Assert.Equal(("EUR", 22.5m), (page.Registration.Currency, page.MonthlySubscriptionPrice));
         Assert.Equal(76.5m, page.Registration.Total);
+
+        page.UpdateItemQuantity("sensor-pad", 1);
+        page.ChangeSelectedPlan(SubscriptionPaymentFrequencyEnum.Yearly);
+        await page.ChangeCurrencyAsync("USD");
+        Assert.Equal(1, page.GetItemQuantity("sensor-pad"));
+        Assert.Equal(SubscriptionPaymentFrequencyEnum.Yearly, page.Registration.Plan.PaymentFrequency);
     }
 
     [Fact]
@@ -167,6 +173,11 @@ public class RegistrationPlanPageTests
         Assert.Equal(new[] { "hand-cradle", "sensor-pad" }, saved.Items.Select(i => i.Id));
         Assert.Equal("Balance Standard", saved.Plan.LibraryName);
         Assert.Equal(SubscriptionPaymentFrequencyEnum.Yearly, saved.Plan.PaymentFrequency);
+
+        page.UpdateItemQuantity("hand-cradle", 0);
+        page.UpdateItemQuantity("sensor-pad", 0);
+        await page.SaveRegistrationAsync();
+        Assert.Empty((await SavedAsync(store, id)).Items);
     }
 }
 
@@ -198,6 +209,16 @@ public class RegistrationAccountInformationPageTests
         await store.AccountPage().LoadAsync(id, null, null);
 
         Assert.Equal($"/registrations/{id}/plan", store.Navigations.Last());
+
+        // A registration that does not exist, opened by a signed-in user, goes back to the plan
+        // from each later step.
+        store.Navigations.Clear();
+        await store.TermsPage().LoadAsync("missing", "user-1");
+        await store.RegistrationShippingPage().LoadAsync("missing", "user-1");
+        var payment = store.RegistrationPaymentPage();
+        payment.RegistrationId = "missing";
+        await payment.LoadAsync("missing", "user-1");
+        Assert.Equal(Enumerable.Repeat("/registrations/missing/plan", 3), store.Navigations);
     }
 
     [Fact]
@@ -504,12 +525,23 @@ public class RegistrationPaymentPageTests
         await page.ValidatePaymentProcessAndNavigate();
         Assert.StartsWith("Payment Failed.", store.Summaries.Single());
 
-        store.BackEnd.PaymentGateway.Answer = PaymentGatewayAnswer.Approved;
+        store.BackEnd.PaymentGateway.Answer = PaymentGatewayAnswer.StrongCustomerAuthentication;
         await page.ProcessPaymentAsync();
+        store.Navigations.Clear();
+        store.Notifications.Clear();
+        // The page polls while the customer's authentication completes the payment.
+        var returning = page.ValidatePaymentProcessAndNavigate();
+        store.BackEnd.PaymentGateway.Answer = PaymentGatewayAnswer.Approved;
+        var pending = await store.BackEnd.HandleAsync(new RegistrationGetByIdQuery { Id = id });
+        await store.BackEnd.HandleAsync(new RegistrationCommand<RegistrationProcessRequest>(new(id, pending.ETag), new() { PaymentToken = "token" }));
+        await returning;
+        Assert.Equal($"/registrations/{id}/success", store.Navigations.Single());
+        Assert.Empty(store.Notifications);
+
         store.Navigations.Clear();
         await page.ValidatePaymentProcessAndNavigate();
         Assert.Equal($"/registrations/{id}/success", store.Navigations.Single());
-        Assert.Single(store.Notifications);
+        Assert.Empty(store.Notifications);
     }
 }
 
