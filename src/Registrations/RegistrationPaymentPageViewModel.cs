@@ -136,9 +136,10 @@ namespace Bratalor.Central.Store.Domain.Registrations
         }
 
         /// <summary>
-        /// Skips the command when both ids are empty, when the id is already set to the same value,
-        /// or while the registration is Processing or Processed. An empty userId on a registration
-        /// that already has a user still sends the change.
+        /// Skips the command when both ids are empty, when the registration was not found, when the
+        /// id is already set to the same value, or while the registration is Processing or
+        /// Processed. An empty userId on a registration that already has a user still sends the
+        /// change.
         /// </summary>
         public async Task ChangeRegistrationUserIdAsync(string userId)
         {
@@ -146,7 +147,6 @@ namespace Bratalor.Central.Store.Domain.Registrations
             {
                 return;
             }
-
             // A registration that was not found has no id to change; the state checks send it back.
             if (Registration.Id is null)
             {

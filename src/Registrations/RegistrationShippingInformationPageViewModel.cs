@@ -232,8 +232,8 @@ namespace Bratalor.Central.Store.Domain.Registrations
         }
 
         /// <summary>
-        /// Skips the update when both ids are empty, when they already match, or when the process
-        /// is completed or queued.
+        /// Skips the update when both ids are empty, when the registration was not found, when they
+        /// already match, or when the process is completed or queued.
         /// </summary>
         public async Task ChangeRegistrationUserIdAsync(string userId)
         {
