@@ -100,7 +100,7 @@ namespace Bratalor.Central.Store.Domain.Checkouts
         private void PreValidateShoppingCartState()
         {
             // An already processed cart goes to its success page rather than being edited again.
-            if (ShoppingCartService.ShoppingCart.ProcessInfo?.Status == Cloud.Domain.Common.Models.ProcessStatusEnum.Processed)
+            if (ShoppingCartService.ShoppingCart.ProcessInfo?.Status == ProcessStatusEnum.Processed)
             {
                 throw new NavigationException($"/checkouts/{ShoppingCartService.ShoppingCart.Id}/success");
             }

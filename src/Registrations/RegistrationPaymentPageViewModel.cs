@@ -310,7 +310,7 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 // Strong-authentication case: the buyer is sent to the action link, with the
                 // callback and a redirect back to this payment page that carries the currency in
                 // the query string.
-                ExceptionDataReader reader = new ExceptionDataReader((ex).Data);
+                ExceptionDataReader reader = new ExceptionDataReader(ex.Data);
                 string ActionLink = reader.GetValue<string>("ActionLink");
                 string CallBackUrl= reader.GetValue<string>("CallBackUrl");
                 string RedirectUrl = $"{BaseUrl}/registrations/{this.Registration.Id}/payment?cur={Registration.Currency}";
@@ -344,7 +344,7 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 // Rejections from the server arrive as InvalidOperationException with named error
                 // keys in Data; each known key has its own message, and unknown keys fall through
                 // to the generic contact message.
-                ExceptionDataReader reader = new ExceptionDataReader((ex).Data);
+                ExceptionDataReader reader = new ExceptionDataReader(ex.Data);
                 if (reader.HasError("BlockedAlreadyOwnsProduct"))
                 {
                     

@@ -230,8 +230,7 @@ public class RegistrationPlanPageViewModel : BaseViewModel
             await this.LoadSoftwareProductLibrariesAsync();
             await this.LoadPhysicalProductAddonsAsync();
 
-            var currencies = await this.currencyWebClient.HandleAsync(new CurrencyGetAllFromCacheQuery());
-            this.Currencies = currencies;
+            this.Currencies = await this.currencyWebClient.HandleAsync(new CurrencyGetAllFromCacheQuery());
 
             // This must run after SoftwareProductId and PromotionDetails are taken from the loaded
             // registration, since it checks one against the other.
@@ -695,10 +694,8 @@ public class RegistrationPlanPageViewModel : BaseViewModel
     /// from the loaded physical products. Negative quantities are rejected. Items is replaced with
     /// a new list, never changed in place.
     /// </summary>
-    public void UpdateItemQuantity(string physicalProductId, int value)
+    public void UpdateItemQuantity(string physicalProductId, int quantity)
     {
-        int quantity = value;
-
         if (quantity < 0)
         {
             throw new ArgumentOutOfRangeException(nameof(quantity));

@@ -265,15 +265,13 @@ namespace Bratalor.Central.Store.Domain.Registrations
 
             // The ETag makes this an optimistic concurrency update; the returned model carries the
             // new ETag for the next save.
-            var model = await registrationWebClient.HandleAsync(
+            Registration = await registrationWebClient.HandleAsync(
                 new RegistrationCommand<RegistrationChangeUserIdRequest>(
                     new RegistrationIdentifier(Registration.Id, Registration.ETag),
                     new RegistrationChangeUserIdRequest
                     {
                         UserId = userId
                     }));
-
-            Registration = model;
         }
 
         async Task PrefillShippingAddressAsync()
@@ -492,7 +490,7 @@ namespace Bratalor.Central.Store.Domain.Registrations
                     };
                 }
 
-                var model = await registrationWebClient.HandleAsync(
+                Registration = await registrationWebClient.HandleAsync(
                     new RegistrationCommand<RegistrationChangeShippingRequest>(
                         new RegistrationIdentifier(Registration.Id, Registration.ETag),
                         new RegistrationChangeShippingRequest
@@ -503,8 +501,6 @@ namespace Bratalor.Central.Store.Domain.Registrations
                             Phone = Phone,
                             HandCradleSerialNumber = Registration.Plan.IncludeHandCradle && IsShippingMethodPickUp ? HandCradleSerialNumber : null
                         }));
-
-                Registration = model;
 
                 Navigate($"/registrations/{RegistrationId}/payment?cur={Registration.Currency}");
             }

@@ -187,16 +187,15 @@ namespace Bratalor.Central.Store.Domain.Registrations
                 }
             }
 
-            RegistrationModel response = await this.registrationWebClient.HandleAsync(
+            // The response carries the new ETag, which later commands on this registration must
+            // use.
+            this.Registration = await this.registrationWebClient.HandleAsync(
                  new RegistrationCommand<RegistrationChangeUserIdRequest>(
                      new RegistrationIdentifier(this.Registration.Id, this.Registration.ETag),
                      new RegistrationChangeUserIdRequest
                      {
                          UserId = userId,
                      }));
-            // The response carries the new ETag, which later commands on this registration must
-            // use.
-            this.Registration = response;
         }
 
         /// <summary>
@@ -239,7 +238,7 @@ namespace Bratalor.Central.Store.Domain.Registrations
             {
                 // Sends the current ETag, so a registration changed elsewhere since loading fails
                 // with OptimisticConcurrencyException.
-                RegistrationModel registration = await this.registrationWebClient
+                this.Registration = await this.registrationWebClient
                 .HandleAsync(
                     new RegistrationCommand<RegistrationAgreeToAgreementForControllerRequest>(
                         new RegistrationIdentifier(this.Registration.Id, this.Registration.ETag),
@@ -249,8 +248,6 @@ namespace Bratalor.Central.Store.Domain.Registrations
                         }
                     )
                 );
-
-                this.Registration = registration;
 
                 if (this.Registration.ShippingRequired == true)
                 {

@@ -77,8 +77,7 @@ namespace Bratalor.Central.Store.Domain.Store
                 // prices.
                 await this.ShoppingCartService.LoadAsync(userId);
 
-                PhysicalProductWithExpandedDetailsModel? product = await this.physicalProductWebClient.HandleAsync(new PhysicalProductGetByIdWithExpandedDetailsFromCacheQuery { Id = this.Id, Currency = this.ShoppingCartService.ShoppingCart.Currency });
-                this.Product = product;
+                this.Product = await this.physicalProductWebClient.HandleAsync(new PhysicalProductGetByIdWithExpandedDetailsFromCacheQuery { Id = this.Id, Currency = this.ShoppingCartService.ShoppingCart.Currency });
                 this.DataChanged();
             }
             finally
@@ -98,8 +97,7 @@ namespace Bratalor.Central.Store.Domain.Store
             if (!string.IsNullOrEmpty(this.Currency) && this.ShoppingCartService.ShoppingCart.Currency != this.Currency)
             {
                 this.Currency = this.ShoppingCartService.ShoppingCart.Currency;
-                PhysicalProductWithExpandedDetailsModel? product = await this.physicalProductWebClient.HandleAsync(new PhysicalProductGetByIdWithExpandedDetailsFromCacheQuery { Id = this.Id, Currency = this.ShoppingCartService.ShoppingCart.Currency });
-                this.Product = product;
+                this.Product = await this.physicalProductWebClient.HandleAsync(new PhysicalProductGetByIdWithExpandedDetailsFromCacheQuery { Id = this.Id, Currency = this.ShoppingCartService.ShoppingCart.Currency });
             }
 
             this.DataChanged();
