@@ -31,11 +31,11 @@ namespace Bratalor.Central.Store.Domain.Common
         }
 
         /// <summary>
-        /// Id is the country id; a null result gives an empty list.
+        /// A null result gives an empty list.
         /// </summary>
-        public async Task<List<SubdivisionModel>> GetAllSubdivisionsForCountryAsync(string Id)
+        public async Task<List<SubdivisionModel>> GetAllSubdivisionsForCountryAsync(string countryId)
         {
-            var subdivisions = await this.subdivisionWebClient.HandleAsync(new SubdivisionGetAllQuery { CountryId = Id});
+            var subdivisions = await this.subdivisionWebClient.HandleAsync(new SubdivisionGetAllQuery { CountryId = countryId});
             return subdivisions?.ToList() ?? new List<SubdivisionModel>();
         }
     }

@@ -312,14 +312,14 @@ namespace Bratalor.Central.Store.Domain.Registrations
         }
 
         /// <summary>
-        /// When type is true, the selected shipping method is cleared as well, since methods depend
-        /// on the country.
+        /// When clearShippingMethod is true, the selected shipping method is cleared as well, since
+        /// methods depend on the country.
         /// </summary>
-        public async Task LoadSubdivisionsAndShippingMethodsForCountryAsync(string countryName, bool type)
+        public async Task LoadSubdivisionsAndShippingMethodsForCountryAsync(string countryName, bool clearShippingMethod)
         {
             Country = countryName;
             Subdivision = "";
-            if (type)
+            if (clearShippingMethod)
             {
                 ShippingMethod = "";
             }
